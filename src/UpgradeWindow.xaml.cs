@@ -164,6 +164,8 @@ namespace RevenuUpgrader
         void process_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             SpinnerVisibility = false;
+            if (e.Error != null)
+                ErrMessage = e.Error.Message;
             if (ErrMessage == "")
             {
                 if (args[4] == "|WEBSERVICE|" || args[4] == "|WINSERVICE|")
