@@ -209,15 +209,15 @@ namespace RevenuUpgrader
                 {
                     blnPatch = true;
                     l_PatchFiles = args[7].Split('|');
-                    InstallationFolder = args[6].ToString();
+                    InstallationFolder = args[6];
                 }
                 else
-                    InstallationFolder = args[1].ToString();
+                    InstallationFolder = args[1];
 
-                ServerLocation = args[2].ToString();
-                WorkingFolder = args[3].ToString() + "\\Upgrade\\PACTTemp";
-                PreInstallationFolder = args[4].ToString();
-                Version = args[5].ToString();
+                ServerLocation = args[2];
+                WorkingFolder = args[3] + "\\Upgrade\\PACTTemp";
+                PreInstallationFolder = args[4];
+                Version = args[5];
             }
 
             if (InstallationFolder == "" && ServerLocation == "" && WorkingFolder == "" && PreInstallationFolder == "" && Version == "")
